@@ -18,7 +18,7 @@ public partial class MainWindow : Window
     private readonly SettingsService _settingsService = new();
     private readonly ClipFinderService _clipFinder = new();
     private readonly OcrService _ocr = new();
-    /// <summary>The saved settings; the settings panel edits its own copy until Save.</summary>
+    /// <summary>The saved settings; the settings panel's controls hold the edits until Save.</summary>
     private readonly AppSettings _settings;
     private IntPtr _handle;
     private BitmapSource? _image;
@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         {
             _handle = new WindowInteropHelper(this).Handle;
             HwndSource.FromHwnd(_handle).AddHook(WndProc);
-            SetStatus(RegisterHotKey(_handle, HotkeyId, _settings.Modifiers, (uint)_settings.VirtualKey) ? "ReadyWithHotkey" : "HotkeyRegisterFailed", _settings.HotkeyDisplay);
+            SetStatus(RegisterSavedHotkey() ? "ReadyWithHotkey" : "HotkeyRegisterFailed", _settings.HotkeyDisplay);
         };
         Closed += (_, _) => UnregisterHotKey(_handle, HotkeyId);
     }
@@ -62,12 +62,12 @@ public partial class MainWindow : Window
         var dialog = new HotkeyDialog { Owner = this };
         if (dialog.ShowDialog() != true)
         {
-            RegisterHotKey(_handle, HotkeyId, _settings.Modifiers, (uint)_settings.VirtualKey);
+            RegisterSavedHotkey();
             return;
         }
         if (!RegisterHotKey(_handle, HotkeyId, dialog.Modifiers, (uint)dialog.VirtualKey))
         {
-            RegisterHotKey(_handle, HotkeyId, _settings.Modifiers, (uint)_settings.VirtualKey);
+            RegisterSavedHotkey();
             SetStatus("HotkeyInUse");
             return;
         }
@@ -213,6 +213,8 @@ public partial class MainWindow : Window
         ClipFinderPathBox.Text = _settings.ClipFinderPath;
         ActivateClipFinderBox.IsChecked = _settings.ActivateClipFinderOnHotkey;
     }
+
+    private bool RegisterSavedHotkey() => RegisterHotKey(_handle, HotkeyId, _settings.Modifiers, (uint)_settings.VirtualKey);
 
     private void SetStatus(string key, params object[] args) => StatusText.Text = Localization.Get(key, args);
 

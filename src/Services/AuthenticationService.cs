@@ -55,7 +55,7 @@ public sealed class AuthenticationService : IDisposable
         {
             return AuthResult.Fail(ex.Message, ex.ShouldExit);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception ex) when (IsUnreachable(ex))
         {
             return AuthResult.Fail("라이선스 서버에 연결할 수 없습니다. 인터넷 연결을 확인하세요.");
         }
@@ -78,7 +78,7 @@ public sealed class AuthenticationService : IDisposable
             File.Delete(_path);
             return AuthResult.Fail(ex.Message, true);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception ex) when (IsUnreachable(ex))
         {
             // Offline use is allowed only within the grace period and only while the clock has not
             // been set back past a time this PC or the server has already seen.
@@ -149,6 +149,9 @@ public sealed class AuthenticationService : IDisposable
             throw new RefusedException(error?.Message ?? $"서버가 요청을 거부했습니다. ({(int)response.StatusCode})", error?.ShouldExit ?? false);
         }
     }
+
+    /// <summary>No answer, a timeout, or an answer that is not a session.</summary>
+    private static bool IsUnreachable(Exception ex) => ex is HttpRequestException or TaskCanceledException or JsonException;
 
     private AuthSession? LoadSession()
     {
