@@ -56,6 +56,12 @@ public partial class LoginWindow : Window
 
     private async Task LoginAsync()
     {
+        // A disabled button means a login is pending or the app is exiting, so Enter starts none.
+        if (!LoginButton.IsEnabled)
+        {
+            return;
+        }
+
         LoginButton.IsEnabled = false;
         MessageText.Text = "계정과 라이선스를 확인하고 있습니다.";
 
